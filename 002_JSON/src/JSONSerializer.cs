@@ -246,7 +246,7 @@ namespace JSON
                 writer.WriteNull();
                 return;
             }
-            JSON.Internal.RuntimeSerializer writerInstance = JSON.Internal.WriterBuilder.GetWriter(obj.GetType());
+            IJSONSerializer writerInstance = JSON.Internal.WriterBuilder.GetWriter(obj.GetType());
             writerInstance.WriteAny(new JSONSerializer(writer), obj);
         }
 
@@ -300,11 +300,11 @@ namespace JSON
 
         /// <summary>
         /// Returns false when the object is already on the current path and mode is Break, so the
-        /// caller skips it; Full never tracks, so a real cycle recurses without limit.
+        /// caller skips it; None never tracks, so a real cycle recurses without limit.
         /// </summary>
         public bool BeginObject(object o)
         {
-            if (Settings.RecursionHandling == RecursionHandling.Full)
+            if (Settings.RecursionHandling == RecursionHandling.None)
                 return true;
             // The dictionary uses the object's own Equals/GetHashCode, so distinct objects that
             // compare equal also count as a cycle.
@@ -322,7 +322,7 @@ namespace JSON
         {
             // Removing on the way out keeps only the current path tracked, so the same object
             // shared by two siblings is not treated as circular.
-            if (Settings.RecursionHandling != RecursionHandling.Full)
+            if (Settings.RecursionHandling != RecursionHandling.None)
                 objects.Remove(o);
         }
 
@@ -397,7 +397,7 @@ namespace JSON
             }
             objects.Clear();
             this.writer.indent = Settings.HumanReadable;
-            JSON.Internal.RuntimeSerializer writerInstance = JSON.Internal.WriterBuilder.GetWriter(obj.GetType());
+            IJSONSerializer writerInstance = JSON.Internal.WriterBuilder.GetWriter(obj.GetType());
             writerInstance.WriteAny(this, obj);
         }
 

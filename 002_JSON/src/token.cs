@@ -27,6 +27,7 @@ namespace JSON
 		Octal = ((int)'0'),
 		Hex = ((int)'x'),
 		Float = ((int)'f'),
+		Bar = ((int)'|'),
 
 		Null = 10,
 		Undefined = 11,

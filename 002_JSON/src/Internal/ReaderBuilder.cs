@@ -349,7 +349,7 @@ namespace JSON.Internal {
                     IL.Emit ( OpCodes.Beq, is_long );
                 Dup(); IL.Emit ( OpCodes.Ldc_I4, (int) TokenType.Float );
                     IL.Emit ( OpCodes.Beq, is_long );
-                Dup(); IL.Emit ( OpCodes.Ldc_I4, (int) TokenType.Integer );
+                Dup(); IL.Emit ( OpCodes.Ldc_I4, (int) TokenType.Decimal );
                     IL.Emit ( OpCodes.Beq, is_long );
                 Dup(); IL.Emit ( OpCodes.Ldc_I4, (int) TokenType.Identifier );
                     IL.Emit ( OpCodes.Beq, put_together );
