@@ -829,6 +829,12 @@ namespace JSON
 				case 110:
 					this.Put('\n');
 					break;
+				case 98:
+					this.Put('\b');
+					break;
+				case 102:
+					this.Put('\f');
+					break;
 				case 39:
 					this.Put('\'');
 					break;
@@ -842,8 +848,7 @@ namespace JSON
 				case 117:
 					// "\uXXXX"
 					goto Unicode;
-				// An unknown escape keeps the escaped character itself, so "\/" gives "/" and "\b"
-				// gives "b".
+				// An unknown escape keeps the escaped character itself, so "\/" gives "/".
 				default:
 					this.Put((Char)this.c);
 					break;
@@ -938,6 +943,12 @@ namespace JSON
 					break;
 				case 110:
 					this.Put('\n');
+					break;
+				case 98:
+					this.Put('\b');
+					break;
+				case 102:
+					this.Put('\f');
 					break;
 				case 39:
 					this.Put('\'');

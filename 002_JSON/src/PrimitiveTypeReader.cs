@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Runtime.InteropServices;
 
 namespace JSON {
@@ -400,7 +401,7 @@ namespace JSON {
 					return Convert.ToInt64(t.Text, 16);
 
 				case TokenType.Float:
-					return decimal.Parse(t.Text, PrimitiveTypeReader.numformat);
+					return decimal.Parse(t.Text, NumberStyles.Float, PrimitiveTypeReader.numformat);
 
 				case TokenType.String when settings.ParseQuotedNumbers == QuotedNumberParsing.Never:
 					break;
@@ -909,7 +910,7 @@ namespace JSON {
 					return Convert.ToInt64(t.Text, 16);
 
 				case TokenType.Float:
-					return decimal.Parse(t.Text, PrimitiveTypeReader.numformat);
+					return decimal.Parse(t.Text, NumberStyles.Float, PrimitiveTypeReader.numformat);
 
 				case TokenType.Null:
 				case TokenType.Undefined:
@@ -1419,23 +1420,23 @@ namespace JSON {
 		public static decimal RoundDecimal(Token t, JSONDeserializerSettings settings) {
 			switch (settings.Rounding) {
 				case Rounding.Floor:
-					return decimal.Floor(Decimal.Parse(t.Text, numformat));
+					return decimal.Floor(Decimal.Parse(t.Text, NumberStyles.Float, numformat));
 
 				case Rounding.Ceiling:
-					return decimal.Ceiling(decimal.Parse(t.Text, numformat));
+					return decimal.Ceiling(decimal.Parse(t.Text, NumberStyles.Float, numformat));
 
 				case Rounding.Round:
 					// decimal.Round also rounds half to even, so 2.5 gives 2.
-					return decimal.Round(decimal.Parse(t.Text, numformat));
+					return decimal.Round(decimal.Parse(t.Text, NumberStyles.Float, numformat));
 
 				case Rounding.Truncate:
-					return decimal.Truncate(decimal.Parse(t.Text, numformat));
+					return decimal.Truncate(decimal.Parse(t.Text, NumberStyles.Float, numformat));
 
 				case Rounding.Throw:
 					throw new ParseError(t.Line, t.Col, "Illegal rounding of value {0} would occur", t.Text);
 
 				default:
-					return decimal.Parse(t.Text, numformat);
+					return decimal.Parse(t.Text, NumberStyles.Float, numformat);
 			}
 		}
 

@@ -89,11 +89,11 @@ switch_top:
 					r.Advance();
 					switch ( jd.Settings.FloatingPointType ) {
 						case FloatingPointType.Float:
-							return PrimitiveTypeReader.ToDouble( tok, jd.Settings );
+							return PrimitiveTypeReader.ToFloat( tok, jd.Settings );
 						case FloatingPointType.Decimal:
 							return PrimitiveTypeReader.ToDecimal( tok, jd.Settings );
 						default:
-							goto case FloatingPointType.Float;
+							return PrimitiveTypeReader.ToDouble( tok, jd.Settings );
 					}
 
 				case TokenType.Octal:
@@ -167,6 +167,7 @@ Done:
 			Type ret = null;
 			int mark = jr.Tell();
 			Token tok = jr.Get();
+			if ( tok.Type == TokenType.Begin ) tok = jr.Get();
 			if ( ( tok.Type == TokenType.Identifier ||
 				 tok.Type == TokenType.String ) &&
 					( tok.Text == "__type_name" && jr.Get().Type == TokenType.Colon )) {

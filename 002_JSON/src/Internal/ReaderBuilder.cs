@@ -204,14 +204,14 @@ namespace JSON.Internal {
                 IL.Emit (OpCodes.Ldarg_0);
 
                 if (inlined)
-                    Call (ReaderHelper_ReadInlineT.MakeGenericMethod ( new Type [] {unboxed} ));
+                    Call (ReaderHelper_ReadInlineT.MakeGenericMethod ( new Type [] {deserialized} ));
                 else
-                    Call (JSONDeserializer_ReadT.MakeGenericMethod ( new Type [] {unboxed} ));
+                    Call (JSONDeserializer_ReadT.MakeGenericMethod ( new Type [] {deserialized} ));
 
-                // ReadT returns T, while boxing uses the underlying type unboxed. For a T? that
-                // holds a value, this relies on the same Nullable boxing rule.
+                // ReadT returns the declared type; boxing a T? gives null when it is empty and a
+                // boxed T otherwise.
                 if (deserialized.IsValueType)
-                    IL.Emit (OpCodes.Box, unboxed);
+                    IL.Emit (OpCodes.Box, deserialized);
 
                 Ret ();
             }
@@ -359,6 +359,7 @@ namespace JSON.Internal {
                     IL.Emit ( OpCodes.Beq, put_together );
                 Dup(); IL.Emit ( OpCodes.Ldc_I4, (int) TokenType.False );
                     IL.Emit ( OpCodes.Beq, put_together );
+                Pop();
                 LoadString ("while parsing enumerated type: " + type.Name);
                 New(typeof(UnexpectedToken), new Type [] { typeof(Token), typeof( string) });
                 IL.Emit(OpCodes.Throw);
@@ -488,7 +489,7 @@ namespace JSON.Internal {
                         IL.Emit ( OpCodes.Ret );
                         return;
 
-                    } else if (unboxed.GetInterface ( "IDictionary", false ) != null) {
+                    } else if (typeof ( IDictionary ).IsAssignableFrom ( unboxed )) {
                         if (inlined)
                             throw new InvalidOperationException ("Cannot read flattened dictionary");
                         LoadDeserializer ();
@@ -503,7 +504,7 @@ namespace JSON.Internal {
                         FormatReturnValue ();
                         IL.Emit ( OpCodes.Ret );
                         return;
-                    } else if (unboxed.GetInterface ( "IList", false ) != null) {
+                    } else if (typeof ( IList ).IsAssignableFrom ( unboxed )) {
                         LoadDeserializer ();
                         if (unboxed.IsInterface) {
                             if (inlined)
@@ -556,8 +557,8 @@ namespace JSON.Internal {
                     else {
                         // ReadType returns a Type read from the input, or null. Null or the
                         // declared type itself means this method goes on reading. Any other type
-                        // backtracks the reader and hands the whole value to the non-generic Read
-                        // for that concrete type. Its result is cast back to the declared type.
+                        // hands the whole value to the non-generic Read for that concrete type.
+                        // Its result is cast back to the declared type.
                         LdLoc ( reader );
                         Call ( ReaderHelper_ReadType
                             .MakeGenericMethod ( new Type [] { unboxed } ) );
@@ -568,8 +569,6 @@ namespace JSON.Internal {
                         Call ( Type_GetTypeFromHandle );
                         IL.Emit ( OpCodes.Ceq );
                         IL.Emit ( OpCodes.Brtrue_S, skip_inst );
-                        LdLoc ( reader );
-                        Call ( JSONReader_Backtrack );
                         LocalBuilder
                             typeToCreateTypeOf = IL.DeclareLocal ( typeof ( Type ) );
                         StLoc ( typeToCreateTypeOf );
@@ -889,13 +888,13 @@ namespace JSON.Internal {
                     StLoc ( value );
                 }
 
-                if (deserialized.IsValueType) { // need to use pointer, but it is possible that
+                if (unboxed.IsValueType) { // need to use pointer, but it is possible that
                     // boxing is required
                     LdLocPtr ( value );
                     LoadDeserializer ();
 
                     MethodInfo
-                        deserialize = deserialized.GetInterfaceMap (
+                        deserialize = unboxed.GetInterfaceMap (
                             typeof ( IJSONDeserializable ) ).TargetMethods [ 0 ];
 
                     IL.Emit ( OpCodes.Call, deserialize );
