@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Text;
 
@@ -306,8 +307,7 @@ namespace JSON
         {
             if (Settings.RecursionHandling == RecursionHandling.None)
                 return true;
-            // The dictionary uses the object's own Equals/GetHashCode, so distinct objects that
-            // compare equal also count as a cycle.
+            // The dictionary compares by reference, so only the object itself counts as a cycle.
             if (objects.ContainsKey(o))
             {
                 if (Settings.RecursionHandling == RecursionHandling.Break)
@@ -425,28 +425,27 @@ namespace JSON
                     break;
 
                 case DateFormatType.FullDate:
-                    writer.writer.Write(datetime.ToString("yyyy-MM-dd HH:mm:ss"));
+                    writer.WriteString(datetime.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture));
                     break;
 
                 case DateFormatType.ShortDate:
-                    writer.writer.Write(datetime.ToString("yyyy-MM-dd"));
+                    writer.WriteString(datetime.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
                     break;
 
                 case DateFormatType.FullDateGMT:
                     // Appends the literal GMT without converting, so the time shown is whatever
                     // the DateTime holds.
-                    writer.writer.Write(datetime.ToString("yyyy-MM-dd HH:mm:ss 'GMT'"));
+                    writer.WriteString(datetime.ToString("yyyy-MM-dd HH:mm:ss 'GMT'", CultureInfo.InvariantCulture));
                     break;
 
                 case DateFormatType.XML:
-                    // ToString here is not given a culture, so these formats follow the current
-                    // culture's calendar and digits.
-                    writer.writer.Write(datetime.ToString("yyyy-MM-ddTHH:mm:ss"));
+                    // Text formats use the invariant culture's calendar and digits.
+                    writer.WriteString(datetime.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture));
                     break;
 
                 case DateFormatType.Custom:
                 default:
-                    writer.writer.Write(datetime.ToString(Settings.DateFormat ?? "yyyy-MM-dd HH:mm:ss"));
+                    writer.WriteString(datetime.ToString(Settings.DateFormat ?? "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture));
                     return;
             }
         }
@@ -468,7 +467,7 @@ namespace JSON
         }
 
         static DateTime epoch = new DateTime(1970, 1, 1);
-        Dictionary<object, bool> objects = new Dictionary<object, bool>();
+        Dictionary<object, bool> objects = new Dictionary<object, bool>(ReferenceEqualityComparer.Instance);
         Dictionary<Type, IJSONSerializer> custom = new Dictionary<Type, IJSONSerializer>();
     }
 }

@@ -113,14 +113,12 @@ namespace JSON
         /// call will be inlined. Inlined outlines that no extra white space is added between items and that 
         /// the object or array does not start a new line. 
         /// </summary>
-        /// <param name="inline">Ignored, the inlined flag is always set</param>
+        /// <param name="inline">The new state of the inlined flag</param>
         /// <returns>The state of the inlined flag (before updating)</returns>
         public bool SetInline(bool inline)
         {
-            // The argument is ignored; the flag is only cleared again by EndObject/EndArray at
-            // this level.
             var old = st[level].Inlined;
-            st[level].Inlined = true;
+            st[level].Inlined = inline;
             return old;
         }
 
@@ -133,12 +131,11 @@ namespace JSON
             {
                 if (st[level].IsArray)
                     throw new InvalidOperationException("Cannot inline an object into an array");
-                // An inlined object reuses the parent's state and writes no brace; NotEmpty stays
-                // true so its first field gets a comma after the parent's fields.
+                // An inlined object reuses the parent's state and writes no brace; NotEmpty is the
+                // parent's, so its first field gets a comma only after the parent's items.
                 st[level + 1] = st[level];
                 level++;
                 st[level].Inlined = false;
-                st[level].NotEmpty = true;
             }
             else
             {
@@ -160,9 +157,11 @@ namespace JSON
             if (indent && st[level + 1].NotEmpty)
                 NewLine();
             // Skipping the bracket pairs with StartObject/StartArray not writing one for an
-            // inlined child.
+            // inlined child, which hands its comma state back to the parent.
             if (!st[level].Inlined)
                 writer.Write('}');
+            else
+                st[level].NotEmpty = st[level + 1].NotEmpty;
             st[level].Inlined = false;
         }
 
@@ -178,9 +177,6 @@ namespace JSON
                 st[level + 1] = st[level];
                 level++;
                 st[level].Inlined = false;
-                // Unlike objects, an inlined array starts with NotEmpty false, so its first item
-                // gets no leading comma.
-                st[level].NotEmpty = false;
             }
             else
             {
@@ -201,6 +197,8 @@ namespace JSON
                 NewLine();
             if (!st[level].Inlined)
                 writer.Write(']');
+            else
+                st[level].NotEmpty = st[level + 1].NotEmpty;
             st[level].Inlined = false;
         }
 

@@ -88,29 +88,52 @@ namespace JSON.Internal
                 where Collection : System.Collections.Generic.IEnumerable<Element>
             {
                 JSONWriter w = s.writer;
+                IJSONSerializer<Element> writer = s.GetCustomSerializer<Element>() ?? Serializer<Element>.Writer;
                 w.StartArray();
                 foreach (var item in collection)
                 {
                     w.BeginItem();
-                    s.WriteAny(item);
+                    writer.Write(s, item);
                 }
                 w.EndArray();
             }
 
             /// <summary>
+            /// Writes the dictionary as an object whose field names are its keys; each value goes
+            /// through the serializer as WriteCollection writes its items.
+            /// </summary>
+            public static void WriteLabelledDictionary<Dictionary, Key, Value>(JSONSerializer s, Dictionary dictionary)
+                where Dictionary : System.Collections.Generic.IEnumerable<KeyValuePair<Key, Value>>
+            {
+                JSONWriter w = s.writer;
+                IJSONSerializer<Value> writer = s.GetCustomSerializer<Value>() ?? Serializer<Value>.Writer;
+                w.StartObject();
+                foreach (var item in dictionary)
+                {
+                    string name = Convert.ToString(item.Key, System.Globalization.CultureInfo.InvariantCulture);
+                    if (s.Settings.QuotedNames)
+                        w.BeginFieldQuoted(name);
+                    else
+                        w.BeginField(name);
+                    writer.Write(s, item.Value);
+                }
+                w.EndObject();
+            }
+
+            /// <summary>
             /// Chosen when the element type is sealed: every element then has exactly that type, so
-            /// the typed Write&lt;Element&gt; is called directly, and the runtime-type lookup made
-            /// by WriteAny in WriteCollection is avoided.
+            /// the typed writer for Element is called directly.
             /// </summary>
             public static void WriteSealedCollection<Collection, Element>(JSONSerializer s,Collection collection)
                 where Collection : System.Collections.Generic.IEnumerable<Element>
             {
                 JSONWriter w = s.writer;
+                IJSONSerializer<Element> writer = s.GetCustomSerializer<Element>() ?? Serializer<Element>.Writer;
                 w.StartArray();
                 foreach (var item in collection)
                 {
                     w.BeginItem();
-                    s.Write<Element>(item);
+                    writer.Write(s, item);
                 }
                 w.EndArray();
             }
@@ -217,6 +240,7 @@ namespace JSON.Internal
             public static MethodInfo JSONSerializer_BeginObject = typeof(JSONSerializer).GetMethod("BeginObject");
             public static MethodInfo JSONSerializer_EndObject = typeof(JSONSerializer).GetMethod("EndObject");
             public static MethodInfo JSONSerializer_WriteTypeName = typeof(JSONSerializer).GetMethod("WriteTypeName");
+            public static MethodInfo JSONSerializer_WriteDateTime = typeof(JSONSerializer).GetMethod("WriteDateTime");
             public static MethodInfo Builder_GetWriter = typeof(WriterBuilder).GetMethod("GetWriter", new Type[] { typeof(Type) });
 
             public static FieldInfo JSONSerializer_Settings = typeof(JSONSerializer).GetField("Settings");
@@ -530,13 +554,16 @@ namespace JSON.Internal
                 else
                     Call(JSONWriter_StartObject);
                 // The runtime type is passed to WriteTypeName; struct values are boxed first
-                // because GetType is called on object.
-                LoadSerializer();
-                LoadObject();
-                if (serialized.IsValueType)
-                    IL.Emit(OpCodes.Box, serialized);
-                Call(Object_GetType);
-                Call(JSONSerializer_WriteTypeName);
+                // because GetType is called on object. A JSAN array has no place for it.
+                if (!IsJSAN)
+                {
+                    LoadSerializer();
+                    LoadObject();
+                    if (serialized.IsValueType)
+                        IL.Emit(OpCodes.Box, serialized);
+                    Call(Object_GetType);
+                    Call(JSONSerializer_WriteTypeName);
+                }
 
                 // Fields are written before properties; within each group the order is the one
                 // reflection returns. For JSAN objects this order decides the array positions.
@@ -562,11 +589,14 @@ namespace JSON.Internal
                         continue;
                     if (pi.GetIndexParameters().Length > 0)
                         continue;
-                    // GetGetMethod returns null for a property without a public getter, so this
-                    // line assumes every public property has one.
-                    if (pi.GetGetMethod().IsStatic)
+                    // GetGetMethod returns null for a property without a public getter, which is
+                    // skipped.
+                    if (pi.GetGetMethod() == null || pi.GetGetMethod().IsStatic)
                         continue;
                     if (Reflect.HasAttr<JSONIgnoreAttribute>(pi, true))
+                        continue;
+                    // A JSAN reader gives positions only to properties it can set.
+                    if (IsJSAN && pi.GetSetMethod() == null)
                         continue;
 
                     JSONFieldAttribute attr = Reflect.GetAttr<JSONFieldAttribute>(pi, true);
@@ -649,7 +679,8 @@ namespace JSON.Internal
                         IL.Emit(OpCodes.Unbox_Any, type);
                 }
                 StLoc(value);
-                if (BeginItem != null)
+                // A flattened member's items take their own places in the parent array.
+                if (BeginItem != null && !jsanflat)
                     BeginItem();
 
                 // Before the value is written, SetInline(true) is called on the writer; whatever
@@ -662,10 +693,10 @@ namespace JSON.Internal
                     Pop();
                 }
 
-                // Guid, Uri and members marked JSONString are all written as their ToString()
+                // Guid, Uri, char and members marked JSONString are all written as their ToString()
                 // text; this test comes before the string and value-type branches and therefore
                 // takes priority.
-                if (type == typeof(Guid) || type == typeof(Uri) || toString)
+                if (type == typeof(Guid) || type == typeof(Uri) || type == typeof(char) || toString)
                     Write_UseToStirng(value, type);
                 else if (type == typeof(string))
                 {
@@ -754,12 +785,12 @@ namespace JSON.Internal
 
                 IL.MarkLabel(join);
 
-                // SetInline(true) is called again once the member is done. Reached on both the
+                // SetInline(false) ends the inlining once the member is done. Reached on both the
                 // written and the null path.
                 if (jsanflat)
                 {
                     LoadWriter();
-                    IL.Emit(OpCodes.Ldc_I4_1);
+                    IL.Emit(OpCodes.Ldc_I4_0);
                     Call(JSONWriter_SetInline);
                     Pop();
                 }
@@ -878,9 +909,9 @@ namespace JSON.Internal
 
                 if (type == typeof(DateTime))
                 {
-                    LoadWriter();
+                    LoadSerializer();
                     LdLoc(value);
-                    Call(JSONWriter_WriteDateTime);
+                    Call(JSONSerializer_WriteDateTime);
                     return;
                 }
                     
