@@ -74,11 +74,9 @@ namespace Cache
             {
                 if (_filesize != value)
                 {
-                    // The change notices use the name "Size" and not "FileSize", so listeners see
-                    // a different name from the mapped property.
-                    NotifyPropertyChanging("Size");
+                    NotifyPropertyChanging("FileSize");
                     _filesize = value;
-                    NotifyPropertyChanged("Size");
+                    NotifyPropertyChanged("FileSize");
                 }
             }
         }

@@ -141,8 +141,8 @@ namespace Cache
 
         private string getStorageFileName(int id)
         {
-            // For example, ID 42 maps to "TempImages\42.cch".
-            return imageStorageFolder + @"\" + id + ".cch";
+            // For example, ID 42 maps to the file 42.cch inside TempImages.
+            return Path.Combine(imageStorageFolder, id + ".cch");
         }
 
         /// <summary>
@@ -241,7 +241,7 @@ namespace Cache
                     // Copying into memory lets the file stream be closed before returning.
                     iStreamRead.CopyTo(memStream);
                     iStreamRead.Close();
-
+                    memStream.Position = 0;
 
                     stOut = memStream;
 

@@ -40,6 +40,10 @@ namespace Common
         {
             get
             {
+                // A store with no quota reports long.MaxValue; the drive that holds it tells the
+                // space that is really free.
+                if (storage.Quota == long.MaxValue)
+                    return new DriveInfo(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData)).AvailableFreeSpace;
                 return storage.AvailableFreeSpace;
             }
         }
@@ -87,8 +91,8 @@ namespace Common
                     if (!storage.DirectoryExists(dir))
                         storage.CreateDirectory(dir);
                     // Path.Combine is applied only when fileName is not already inside dir.
-                    // ImageCache passes "TempImages\id.cch" with dir "TempImages", so the name is
-                    // used as given.
+                    // ImageCache passes "TempImages" joined with "id.cch" and dir "TempImages", so
+                    // the name is used as given.
                     if (!dir.Equals(Path.GetDirectoryName(fileName)))
                         fileToWrite = Path.Combine(dir, fileName);
                 }
@@ -230,9 +234,8 @@ namespace Common
                 {
                     if (IsolatedStorageSettings.ApplicationSettings.Contains(key))
                     {
-                        // This compares references, so an equal boxed value that is a different
-                        // object still counts as a change and is saved.
-                        if (IsolatedStorageSettings.ApplicationSettings[key] != value)
+                        // Compared by value, so an equal boxed value is no change.
+                        if (!Equals(IsolatedStorageSettings.ApplicationSettings[key], value))
                         {
                             IsolatedStorageSettings.ApplicationSettings[key] = value;
                             valueChanged = true;
