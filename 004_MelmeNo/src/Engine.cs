@@ -4,8 +4,10 @@ using System.Net;
 using System.Text;
 using System.Net.NetworkInformation;
 using JSON;
+using GalleTro;
 using GalleTro.ApiModels;
 using System.Diagnostics;
+using System.Windows;
 namespace MelmeNo
 {
     /// <summary>
@@ -26,8 +28,15 @@ namespace MelmeNo
         }
 
         private static DateTime lastTimeNotify;
+        /// <summary>
+        /// Shows the no-network text on the UI thread, at most once in a few seconds.
+        /// </summary>
         public static void ConnectionErrorMessage()
         {
+            if (DateTime.Now - lastTimeNotify < TimeSpan.FromSeconds(5))
+                return;
+            lastTimeNotify = DateTime.Now;
+            UiUtils.UI(() => MessageBox.Show(RespStatus.NetworkNotAvailable().GetErrorDescription()));
         }
 
         // NETWORK METHODS
@@ -245,8 +254,8 @@ namespace MelmeNo
                 request.ContentLength = data.Length;
             }
 
-            // onRequestBegin fires only after the network check, and onRequestEnd fires only on a
-            // received response, so failures before that leave the pair unbalanced.
+            // onRequestBegin fires only after the network check, and onRequestEnd once the response
+            // or a failure arrives, so the two stay paired.
             if (onRequestBegin != null)
             {
                 onRequestBegin();
@@ -272,6 +281,10 @@ namespace MelmeNo
                 {
                     // On failure netAvailable is re-read so the status tells a dropped connection
                     // apart from a server error.
+                    if (onRequestEnd != null)
+                    {
+                        onRequestEnd();
+                    }
                     ConnectionErrorMessage();
                     RespStatus status1 = new RespStatus
                     {
@@ -292,6 +305,10 @@ namespace MelmeNo
                     }
                     catch (Exception agryCanyon)
                     {
+                        if (onRequestEnd != null)
+                        {
+                            onRequestEnd();
+                        }
                         ConnectionErrorMessage();
                         RespStatus status2 = new RespStatus
                         {
@@ -427,7 +444,7 @@ namespace MelmeNo
             string url = string.Format(URI.ADD_REMOVE_LIKE_TEMPLATE, imageId);
 
             // Token goes in the form body, encoded as ASCII.
-            AsciiEncoding enc = new AsciiEncoding();
+            ASCIIEncoding enc = new ASCIIEncoding();
             string postData = "access_token=" + token;
             byte[] data = enc.GetBytes(postData);
 

@@ -100,7 +100,7 @@ namespace MelmeNo
         }
 
         /// <summary>
-        /// Params is never written into a request, so the form is sent with no body.
+        /// Params is sent as the form body, each name and value escaped.
         /// </summary>
         public static void DoPostForm(Action<SimpleWebResponse> callbackRet, string url
             , List<KeyValuePair<string, string>> Params, string method = "POST")
@@ -111,6 +111,10 @@ namespace MelmeNo
             r._url = url;
             r._method = method;
             r._reqMode = RequestMode.PostForm;
+            var form = new StringBuilder();
+            foreach (KeyValuePair<string, string> param in Params)
+                form.Append(form.Length > 0 ? "&" : "").Append(Uri.EscapeDataString(param.Key)).Append('=').Append(Uri.EscapeDataString(param.Value));
+            r._postData = new MemoryStream(Encoding.UTF8.GetBytes(form.ToString()));
 
             r.DoRequest();
         }
@@ -134,8 +138,9 @@ namespace MelmeNo
                 _attemptsLeft--;
                 request = (HttpWebRequest)WebRequest.Create(_url);
                 request.Method = _method;
-                // Only asks for gzip; the shown code does nothing to decompress the body.
+                // Asks for gzip and has the body decompressed.
                 request.Headers[HttpRequestHeader.AcceptEncoding] = "gzip";
+                request.AutomaticDecompression = DecompressionMethods.GZip;
 
                 switch (_reqMode)
                 {

@@ -118,8 +118,13 @@ namespace Tests.Cache
         [Fact]
         public void CleanupRemovesLeastRecentlyAccessedRowsDownToTheTarget()
         {
+            // Cleanups that earlier tests' caches started end within their first few seconds.
+            Thread.Sleep(4000);
             long target = Math.Max(104857600, IsolatedStorageHelper.AvailableFreeSpace / 5);
             var db = new FileCacheDataContext(FileCacheDataContext.DBConnectionString);
+            foreach (CachedToFile row in db.CachedItems)
+                db.CachedItems.DeleteOnSubmit(row);
+            db.SubmitChanges();
             string[] addresses = Enumerable.Range(0, 5).Select(i => Address()).ToArray();
             for (int i = 0; i < addresses.Length; i++)
                 db.CachedItems.InsertOnSubmit(new CachedToFile { ServerFName = addresses[i], FileSize = target / 5 * 2,
@@ -136,9 +141,6 @@ namespace Tests.Cache
 
             Assert.Equal(new[] { false, false, false, true, true }, addresses.Select(a => Row(a) != null));
             Assert.Equal(new[] { false, false, false, true, true }, files.Select(f => IsolatedStorageHelper.FileExists(f)));
-            foreach (CachedToFile row in db.CachedItems.Where(r => addresses.Contains(r.ServerFName)))
-                db.CachedItems.DeleteOnSubmit(row);
-            db.SubmitChanges();
         }
     }
 
