@@ -114,6 +114,12 @@ namespace System.Data.Linq
             .Where(m => m.GetCustomAttribute<ColumnAttribute>() != null && !m.GetCustomAttribute<ColumnAttribute>().IsVersion)
             .ToList();
         static readonly MemberInfo key = columns.Single(m => m.GetCustomAttribute<ColumnAttribute>().IsPrimaryKey);
+        // An insert gives the columns that the database does not generate, and reads back those it does.
+        static readonly List<MemberInfo> given = columns.Where(m => !m.GetCustomAttribute<ColumnAttribute>().IsDbGenerated).ToList();
+        static readonly List<MemberInfo> generated = columns.Except(given).ToList();
+        static readonly string insert = "INSERT INTO \"" + name + "\" (" + string.Join(", ", given.Select(Quote)) + ") VALUES ("
+            + string.Join(", ", given.Select((m, i) => "$p" + i)) + ")"
+            + (generated.Count > 0 ? " RETURNING " + string.Join(", ", generated.Select(Quote)) : "");
 
         readonly DataContext context;
         // One entity per row read or inserted, by key, with its column values as last stored.
@@ -200,18 +206,10 @@ namespace System.Data.Linq
         void ITable.Submit(SqliteConnection connection, SqliteTransaction transaction)
         {
             foreach (TEntity entity in inserts)
-            {
-                List<MemberInfo> given = columns.Where(m => !m.GetCustomAttribute<ColumnAttribute>().IsDbGenerated).ToList();
-                List<MemberInfo> generated = columns.Except(given).ToList();
-                string sql = "INSERT INTO \"" + name + "\" (" + string.Join(", ", given.Select(Quote)) + ") VALUES ("
-                    + string.Join(", ", given.Select((m, i) => "$p" + i)) + ")";
-                if (generated.Count > 0)
-                    sql += " RETURNING " + string.Join(", ", generated.Select(Quote));
-                using (SqliteDataReader reader = Command(connection, transaction, sql, given.Select(m => Get(m, entity))).ExecuteReader())
+                using (SqliteDataReader reader = Command(connection, transaction, insert, given.Select(m => Get(m, entity))).ExecuteReader())
                     if (reader.Read())
                         for (int i = 0; i < generated.Count; i++)
                             Set(generated[i], entity, reader.GetValue(i));
-            }
             foreach (KeyValuePair<object, TEntity> row in entities)
             {
                 object[] values = Values(row.Value);
