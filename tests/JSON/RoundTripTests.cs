@@ -42,6 +42,13 @@ namespace Tests.JSON
             var e = Assert.ThrowsAny<ParseError>(() => JSONDeserializer.FromJSONString<Node>("{\"Name\":\"a\",\n \"Count\": @}"));
             Assert.Equal(2, e.Line);
             Assert.Equal(11, e.Column);
+
+            e = Assert.ThrowsAny<ParseError>(() => JSONDeserializer.FromJSONString<Node>("{\n  \"Name\": \"Oslo\",\n  \"Count\" 150,\n  \"x\": 1\n}"));
+            Assert.Equal((3, 11), (e.Line, e.Column));
+            Assert.StartsWith("Expected: : while parsing Node", e.Message);
+
+            e = Assert.ThrowsAny<ParseError>(() => JSONDeserializer.FromJSONString<Node>("{\"Count\" 1"));
+            Assert.Equal((1, 10), (e.Line, e.Column));
         }
     }
 }

@@ -1157,19 +1157,22 @@ namespace JSON.Internal {
             }
 
             /// <summary>
-            /// Consumes one token and throws a ParseError at the following token if its type is not
+            /// Consumes one token and throws a ParseError at that token if its type is not
             /// tokenType.
             /// </summary>
             void Expect ( TokenType tokenType, string text ) {
                 LdLoc ( reader );
                 Call ( JSONReader_Get );
+                LocalBuilder
+                    got = IL.DeclareLocal ( typeof ( Token ) );
+                StLoc ( got );
+                LdLoc ( got );
                 LdFld ( Token_Type );
                 IL.Emit ( OpCodes.Ldc_I4, (int) tokenType );
                 Label
                     ab = IL.DefineLabel ();
                 IL.Emit ( OpCodes.Beq_S, ab ); //goto skipThrow /
-                LdLoc ( reader );
-                Call ( JSONReader_Peek );
+                LdLoc ( got );
                 LoadString ( "Expected: " + text + " while parsing " + deserialized.Name );
                 IL.Emit ( OpCodes.Newobj, ParseError_Constructor );
                 IL.Emit ( OpCodes.Throw );
