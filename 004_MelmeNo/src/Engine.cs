@@ -208,16 +208,16 @@ namespace MelmeNo
 
                         // Callback is invoked without a null check in this method, so callers must
                         // pass one.
-                        if (isOk)
+                        if (isOk && resultData.error == null)
                         {
                             callback(resultData.result, new RespStatus { isSucc = true });
                         }
                         else
                         {
-                            // connection error
+                            // connection error, or an envelope that carries an error
                             RespStatus status = RespStatus.Error();
                             // resultData is set only if parsing succeeded, so on transport failure
-                            // error stays null.
+                            // error stays null; an envelope's error is handed on.
                             if (resultData != null)
                             {
                                 status.error = resultData.error;

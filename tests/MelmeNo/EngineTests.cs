@@ -16,12 +16,19 @@ namespace Tests.MelmeNo
         {
             using (var server = new Loopback(c => Loopback.Reply(c, 200, c.Request.Url.AbsolutePath == "/rpc"
                 ? "{\"jsonrpc\":\"2.0\",\"id\":\"1\",\"result\":{\"meta\":{\"code\":7}}}"
+                : c.Request.Url.AbsolutePath == "/fail"
+                ? "{\"jsonrpc\":\"2.0\",\"id\":\"1\",\"error\":{\"code\":\"-32601\",\"message\":\"Method not found\"}}"
                 : "for(;;);{\"meta\":{\"code\":200},\"data\":[{\"id\":\"x\"}]}/*")))
             {
                 Tuple<Feed, RespStatus> trimmed = Loopback.Await<Feed>(cb => Engine.AsyncRequestGET(server.Root + "plain", cb, 8, 2));
                 Assert.True(trimmed.Item2.isSucc);
                 Assert.Equal("x", trimmed.Item1.data[0].id);
                 Assert.Equal(7, Loopback.Await<Feed>(cb => Engine.AsyncRequestGET(server.Root + "rpc", cb)).Item1.meta.code);
+
+                Tuple<Feed, RespStatus> failed = Loopback.Await<Feed>(cb => Engine.AsyncRequestGET(server.Root + "fail", cb));
+                Assert.Null(failed.Item1);
+                Assert.False(failed.Item2.isSucc);
+                Assert.Equal(("-32601", "Method not found"), (failed.Item2.error.code, failed.Item2.error.message));
             }
         }
 
