@@ -136,7 +136,7 @@ namespace PhotoService
 
         object Answer(HttpListenerRequest request)
         {
-            string[] path = request.Url.AbsolutePath.Trim('/').Split('/');
+            string[] path = request.Url.AbsolutePath.Trim('/').Split('/').Select(Uri.UnescapeDataString).ToArray();
             NameValueCollection query = request.QueryString;
             string method = request.HttpMethod;
             if (method == "GET" && Is(path, "v1", "tags", null, "media", "recent"))
