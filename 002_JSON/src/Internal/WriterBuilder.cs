@@ -121,21 +121,13 @@ namespace JSON.Internal
             }
 
             /// <summary>
-            /// Chosen when the element type is sealed: every element then has exactly that type, so
-            /// the typed writer for Element is called directly.
+            /// Chosen when the element type is sealed: every element then has exactly that type.
+            /// WriteCollection already calls the typed writer for Element, so it writes these too.
             /// </summary>
             public static void WriteSealedCollection<Collection, Element>(JSONSerializer s,Collection collection)
                 where Collection : System.Collections.Generic.IEnumerable<Element>
             {
-                JSONWriter w = s.writer;
-                IJSONSerializer<Element> writer = s.GetCustomSerializer<Element>() ?? Serializer<Element>.Writer;
-                w.StartArray();
-                foreach (var item in collection)
-                {
-                    w.BeginItem();
-                    writer.Write(s, item);
-                }
-                w.EndArray();
+                WriteCollection<Collection, Element>(s, collection);
             }
             /// <summary>
             /// Writes the string verbatim after checking that it holds a single JSON value. Leading
