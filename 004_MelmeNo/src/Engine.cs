@@ -299,16 +299,16 @@ namespace MelmeNo
                 request.BeginGetResponse((a) =>
                 {
                     WebResponse response = null;
+                    if (onRequestEnd != null)
+                    {
+                        onRequestEnd();
+                    }
                     try
                     {
                         response = request.EndGetResponse(a);
                     }
                     catch (Exception agryCanyon)
                     {
-                        if (onRequestEnd != null)
-                        {
-                            onRequestEnd();
-                        }
                         ConnectionErrorMessage();
                         RespStatus status2 = new RespStatus
                         {
@@ -323,11 +323,6 @@ namespace MelmeNo
                     Stream rs = response.GetResponseStream();
                     ReturnPostData<T> result = null;
                     string body = null;
-
-                    if (onRequestEnd != null)
-                    {
-                        onRequestEnd();
-                    }
 
                     try
                     {
