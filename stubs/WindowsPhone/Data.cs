@@ -120,6 +120,9 @@ namespace System.Data.Linq
         static readonly string insert = "INSERT INTO \"" + name + "\" (" + string.Join(", ", given.Select(Quote)) + ") VALUES ("
             + string.Join(", ", given.Select((m, i) => "$p" + i)) + ")"
             + (generated.Count > 0 ? " RETURNING " + string.Join(", ", generated.Select(Quote)) : "");
+        static readonly string update = "UPDATE \"" + name + "\" SET " + string.Join(", ", columns.Select((m, i) => Quote(m) + " = $p" + i))
+            + " WHERE " + Quote(key) + " = $p" + columns.Count;
+        static readonly string select = "SELECT " + string.Join(", ", columns.Select(Quote)) + " FROM \"" + name + "\"";
 
         readonly DataContext context;
         // One entity per row read or inserted, by key, with its column values as last stored.
@@ -214,9 +217,7 @@ namespace System.Data.Linq
             {
                 object[] values = Values(row.Value);
                 if (!deletes.Contains(row.Value) && !values.SequenceEqual(stored[row.Key]))
-                    Command(connection, transaction, "UPDATE \"" + name + "\" SET "
-                        + string.Join(", ", columns.Select((m, i) => Quote(m) + " = $p" + i))
-                        + " WHERE " + Quote(key) + " = $p" + columns.Count, values.Concat(new[] { row.Key })).ExecuteNonQuery();
+                    Command(connection, transaction, update, values.Concat(new[] { row.Key })).ExecuteNonQuery();
             }
             foreach (TEntity entity in deletes)
                 Command(connection, transaction, "DELETE FROM \"" + name + "\" WHERE " + Quote(key) + " = $p0",
@@ -245,8 +246,7 @@ namespace System.Data.Linq
         {
             var rows = new List<TEntity>();
             using (SqliteConnection connection = context.Open())
-            using (SqliteDataReader reader = Command(connection, null,
-                "SELECT " + string.Join(", ", columns.Select(Quote)) + " FROM \"" + name + "\"", new object[0]).ExecuteReader())
+            using (SqliteDataReader reader = Command(connection, null, select, new object[0]).ExecuteReader())
                 while (reader.Read())
                 {
                     TEntity entity = (TEntity)Activator.CreateInstance(typeof(TEntity));
