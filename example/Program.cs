@@ -38,7 +38,8 @@ namespace Example
             if (liked == null)
                 return Flush(1);
             print.Add(Console.WriteLine, "liked " + first.id + "; liked photos: " + string.Join(", ", liked.data.Select(item => item.id)));
-            print.Add(Console.WriteLine, JSONSerializer.ToJSONString(liked.data.First(item => item.id == first.id)));
+            FeedItem likedItem = liked.data.FirstOrDefault(item => item.id == first.id);
+            print.Add(Console.WriteLine, likedItem == null ? first.id + " is not on the first page of liked photos" : JSONSerializer.ToJSONString(likedItem));
 
             var cache = new ImageCache();
             string address = first.images.thumbnail.url;
