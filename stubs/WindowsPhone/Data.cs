@@ -74,7 +74,7 @@ namespace System.Data.Linq
 
         /// <summary>
         /// Inserts, updates and deletes in one transaction. A submit that fails is rolled back and
-        /// its pending inserts and deletes are dropped.
+        /// its pending inserts and deletes stay, so the next submit tries them again.
         /// </summary>
         public void SubmitChanges()
         {
@@ -237,9 +237,9 @@ namespace System.Data.Linq
                 }
                 foreach (KeyValuePair<object, TEntity> row in entities)
                     stored[row.Key] = Values(row.Value);
+                inserts.Clear();
+                deletes.Clear();
             }
-            inserts.Clear();
-            deletes.Clear();
         }
 
         public IEnumerator<TEntity> GetEnumerator()

@@ -76,6 +76,27 @@ namespace Tests.Cache
 
             Assert.Equal(files, IsolatedStorageFile.GetUserStoreForApplication().GetFileNames("TempImages/*").Length);
             Assert.Equal(new byte[] { 1 }, Read(cache.GetStreamFromDB(address)));
+            string next = Address();
+            cache.AddStreamToDB(next, new MemoryStream(new byte[] { 3 }));
+            Assert.Equal(new byte[] { 3 }, Read(cache.GetStreamFromDB(next)));
+        }
+
+        [Fact]
+        public void ARecreatedDatabaseServesNoLeftoverFile()
+        {
+            var cache = new ImageCache();
+            // A recreated database numbers its rows from 1 again; the file for row 1 is left from before.
+            IsolatedStorageHelper.WriteFile(new MemoryStream(new byte[] { 1 }), Path.Combine("TempImages", "1.cch"), "TempImages");
+            using (Stream file = IsolatedStorageFile.GetUserStoreForApplication().OpenFile("FileCache.sdf", FileMode.Open, FileAccess.Write))
+                file.Write(new byte[100], 0, 100);
+
+            // The eleventh failed lookup in a row recreates the database.
+            for (int i = 0; i < 11; i++)
+                Assert.Null(cache.GetStreamFromDB(Address()));
+            string address = Address();
+            cache.AddStreamToDB(address, new MemoryStream(new byte[] { 2 }));
+
+            Assert.Equal(new byte[] { 2 }, Read(cache.GetStreamFromDB(address)));
         }
 
         [Fact]

@@ -61,7 +61,10 @@ namespace Cache
                     if (kv.Value.IsAlive)
                         newCache.Add(kv.Key, kv.Value);
                 }
-                weakCache = newCache;
+                // The map is refilled in place, so every thread keeps locking the same object.
+                weakCache.Clear();
+                foreach (KeyValuePair<string, WeakReference> kv in newCache)
+                    weakCache.Add(kv.Key, kv.Value);
             }
         }
         protected void flushDisk()
@@ -177,6 +180,11 @@ namespace Cache
                             {
                                 db.DeleteDatabase();
                                 db.CreateDatabase();
+                                // New rows number from 1 again, so the old rows' files must not stay.
+                                IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication();
+                                if (store.DirectoryExists(imageStorageFolder))
+                                    foreach (string file in store.GetFileNames(imageStorageFolder + "/*"))
+                                        IsolatedStorageHelper.DeleteFile(file, imageStorageFolder);
                             }
                             catch
                             { 
@@ -250,6 +258,7 @@ namespace Cache
                 }
                 catch (Exception)
                 {
+                    iStreamRead.Close();
                     try
                     {
                         // Backdating the access time by 360 days makes a bad entry among the first
@@ -314,12 +323,14 @@ namespace Cache
                 try
                 {
                     // An insert for an address that is already stored breaks the unique index and
-                    // returns without writing a file.
+                    // returns without writing a file; the rejected insert is withdrawn so that the
+                    // next submit does not try it again.
                     db.CachedItems.InsertOnSubmit(newCTF);
                     db.SubmitChanges();
                 }
                 catch (DbException)
                 {
+                    db.CachedItems.DeleteOnSubmit(newCTF);
                     return ;
                 }
                 // The ID is known only after SubmitChanges, because AutoSync fills it on insert.
