@@ -247,8 +247,8 @@ namespace MelmeNo
             WebRequest request = WebRequest.Create(url);
             request.Method = method;
             request.ContentType = "application/x-www-form-urlencoded; charset=UTF-8";
-            // When data is null no Content-Length is set and nothing is written to the request
-            // stream.
+            // When data is null no Content-Length is set, and the request stream is closed with
+            // nothing written.
             if (data != null)
             {
                 request.ContentLength = data.Length;
@@ -276,6 +276,8 @@ namespace MelmeNo
                             }
                         }
                     }
+                    else
+                        request.EndGetRequestStream(ar).Close();
                 }
                 catch (Exception agryCanyon)
                 {
@@ -353,6 +355,10 @@ namespace MelmeNo
                         }
                         return;
                     }
+                    finally
+                    {
+                        response.Close();
+                    }
 
                     // A successful parse with no error field counts as success even if result is
                     // null.
@@ -375,7 +381,7 @@ namespace MelmeNo
         public static void GetTag(string tag, string token, Action<Feed, RespStatus> callback)
         {
             // A fresh GUID is appended to each URL so responses are never served from a cache.
-            string fullUrl = string.Format(URI.GET_TAG_TEMPLATE, tag, token);
+            string fullUrl = string.Format(URI.GET_TAG_TEMPLATE, Uri.EscapeDataString(tag), token);
             fullUrl += "&GUID=" + Guid.NewGuid().ToString();
 
             AsyncRequestGET(fullUrl, callback);
@@ -383,7 +389,7 @@ namespace MelmeNo
         // GET USERS
         public static void FindUserID(string userName, string token, Action<Users, RespStatus> callback)
         {
-            string fullUrl = string.Format(URI.FIND_USER_TEMPLATE, userName, token);
+            string fullUrl = string.Format(URI.FIND_USER_TEMPLATE, Uri.EscapeDataString(userName), token);
             fullUrl += "&GUID=" + Guid.NewGuid().ToString();
 
             AsyncRequestGET(fullUrl, callback);

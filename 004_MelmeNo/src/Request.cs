@@ -236,10 +236,32 @@ namespace MelmeNo
         {
             Stream postStream = null;
             HttpWebRequest request = (HttpWebRequest)asynchronousResult.AsyncState;
-            postStream = request.EndGetRequestStream(asynchronousResult);
-            // Copies from the stream's current position, which DoRequest reset to zero.
-            _postData.CopyTo(postStream);
-            postStream.Close();
+            try
+            {
+                postStream = request.EndGetRequestStream(asynchronousResult);
+                // Copies from the stream's current position, which DoRequest reset to zero.
+                _postData.CopyTo(postStream);
+                postStream.Close();
+            }
+            catch (Exception)
+            {
+                // A body that could not be sent fails the post as a missing response would: its
+                // stream is closed, the callback gets a failed response and the end hook fires.
+                if (postStream != null)
+                    postStream.Dispose();
+                try
+                {
+                    _callbackRet(new SimpleWebResponse(CanIHasInternets() ? SimpleWebResponse.NetworkStatus.OK : SimpleWebResponse.NetworkStatus.NoInternets));
+                }
+                finally
+                {
+                    if (_OnRequestEnd != null)
+                    {
+                        _OnRequestEnd();
+                    }
+                }
+                return;
+            }
             request.BeginGetResponse(new AsyncCallback(RecieveResponseNoRetry), request);
         }
         public void RecieveResponseNoRetry(System.IAsyncResult result)

@@ -44,10 +44,12 @@ namespace MelmeNo
             if (response != null)
             {
                 iHttpStatusCode = response.StatusCode;
-                // 503 keeps bSuccess false and skips reading the body, leaving Body null.
+                // 503 keeps bSuccess false and skips reading the body, leaving Body null; the response
+                // is closed all the same, which frees its connection.
                 if (iHttpStatusCode ==  HttpStatusCode.ServiceUnavailable)
                 {
                     bSuccess = false;
+                    response.Close();
                     return;
                 }
 
@@ -55,6 +57,7 @@ namespace MelmeNo
                 worldData = response.GetResponseStream();
                 StreamReader r = new StreamReader(worldData);
                 Body = r.ReadToEnd();
+                response.Close();
             }
             else
             {
