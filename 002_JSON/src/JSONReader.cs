@@ -53,9 +53,21 @@ namespace JSON
         private Int32 Cursor;
         private Token Current;
         
-        public void Attach(Stream s) { this.reader = new StreamReader(s); }
-        public void Attach(TextReader r) { this.reader = r; }
-        public void Attach(String s) { this.reader = new StringReader(s); }
+        public void Attach(Stream s) { this.Attach(new StreamReader(s)); }
+        /// <summary>
+        /// A new input is read from its start: the end, lookahead, tokens and position of the
+        /// previous input are dropped.
+        /// </summary>
+        public void Attach(TextReader r) {
+            this.reader = r;
+            this.c = -1;
+            this.EOF = false;
+            this.Tokens.Clear();
+            this.Cursor = 0;
+            this.line = 1;
+            this.column = 0;
+        }
+        public void Attach(String s) { this.Attach(new StringReader(s)); }
 
         public void Dispose() {
             this.Close();

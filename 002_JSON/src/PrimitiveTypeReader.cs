@@ -1074,10 +1074,11 @@ namespace JSON {
 			}
 
 			DateTime dt;
-			// The TryParse result is ignored. On failure dt holds default(DateTime), so text that
-			// is not a date silently becomes DateTime.MinValue.
-			DateTime.TryParse(t.Text, out dt);
-			return dt;
+			// Text that is not a date is an error, as it has no value to stand for.
+			if (DateTime.TryParse(t.Text, out dt)) {
+				return dt;
+			}
+			throw new ParseError(t.Line, t.Col, "Invalid date format: " + t.Text);
 		}
 
 		/// <summary>
@@ -1111,6 +1112,40 @@ namespace JSON {
 					return default;
 				default:
 					return new Guid(t.Text);
+			}
+		}
+
+		/// <summary>
+		/// Converts the Token to a Nullable&lt;char&gt;
+		/// </summary>
+		/// <param name="t"></param>
+		/// <param name="settings"></param>
+		/// <returns>Returns a Nullable&lt;char&gt; representation of the Token</returns>
+		public static char? ToNullableChar(Token t, JSONDeserializerSettings settings) {
+			switch (t.Type) {
+				case TokenType.Null:
+				case TokenType.Undefined:
+					return null;
+				default:
+					return ToChar(t, settings);
+			}
+		}
+
+		/// <summary>
+		/// Converts the Token to a char
+		/// </summary>
+		/// <param name="t"></param>
+		/// <param name="settings"></param>
+		/// <returns>Returns a char representation of the Token</returns>
+		public static char ToChar(Token t, JSONDeserializerSettings settings) {
+			switch (t.Type) {
+				case TokenType.Null:
+				case TokenType.Undefined:
+					return default;
+				default:
+					// A char is written as a string of that one character, which char.Parse
+					// reads back; any other text throws.
+					return char.Parse(t.Text);
 			}
 		}
 

@@ -110,6 +110,16 @@ namespace Tests.JSON
         }
 
         [Fact]
+        public void AReaderGivenANewInputReadsIt()
+        {
+            var reader = new JSONReader("1");
+            var deserializer = new JSONDeserializer(reader);
+            Assert.Equal(1, deserializer.Read<int>());
+            reader.Attach("[2]");
+            Assert.Equal(new[] { 2 }, deserializer.Read<int[]>());
+        }
+
+        [Fact]
         public void FloatingPointTypeChoosesTheUntypedNumber()
         {
             var settings = new JSONDeserializerSettings { FloatingPointType = FloatingPointType.Float };

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using JSON;
+using JSON.Internal;
 using Xunit;
 
 namespace Tests.JSON
@@ -84,6 +85,7 @@ namespace Tests.JSON
     public class Letter
     {
         public char C;
+        public char? Maybe;
     }
 
     public class Dated
@@ -143,6 +145,17 @@ namespace Tests.JSON
             FlatPair back = JSONDeserializer.FromJSONString<FlatPair>(text);
             Assert.Equal(2, back.Pair.Y);
             Assert.Equal("a", back.Animal.Name);
+
+            var sb = new System.Text.StringBuilder();
+            var w = new JSONWriter(sb);
+            w.StartObject();
+            w.SetInline(true);
+            w.StartObject();
+            w.BeginFieldQuoted("a");
+            w.WriteBool(true);
+            w.EndObject();
+            w.EndObject();
+            Assert.Equal("{\"a\":true}", sb.ToString());
         }
 
         [Fact]
@@ -160,9 +173,20 @@ namespace Tests.JSON
         }
 
         [Fact]
-        public void CharIsWrittenAsString()
+        public void CharIsWrittenAsStringAndReadBack()
         {
-            Assert.Equal("{\"C\":\"a\"}", JSONSerializer.ToJSONString(new Letter { C = 'a' }));
+            string text = JSONSerializer.ToJSONString(new Letter { C = 'a', Maybe = 'b' });
+            Assert.Equal("{\"C\":\"a\",\"Maybe\":\"b\"}", text);
+            Letter back = JSONDeserializer.FromJSONString<Letter>(text);
+            Assert.Equal(('a', 'b'), (back.C, back.Maybe));
+        }
+
+        [Fact]
+        public void UntypedWriteOfNullableWritesTheValue()
+        {
+            var s = new JSONSerializer();
+            Serializer<int?>.WriteAny(s, 5);
+            Assert.Equal("5", s.ToString());
         }
 
         [Fact]

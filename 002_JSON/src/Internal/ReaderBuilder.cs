@@ -141,6 +141,8 @@ namespace JSON.Internal {
                 PrimitiveTypeReaders.Add (typeof (DateTime), typeof (PrimitiveTypeReader).GetMethod ("ToDateTime"));
                 PrimitiveTypeReaders.Add (typeof (DateTime?), typeof (PrimitiveTypeReader).GetMethod ("ToNullableDateTime"));
                 PrimitiveTypeReaders.Add (typeof (Uri), typeof (PrimitiveTypeReader).GetMethod ("ToUri"));
+                PrimitiveTypeReaders.Add (typeof (char), typeof (PrimitiveTypeReader).GetMethod ("ToChar"));
+                PrimitiveTypeReaders.Add (typeof (char?), typeof (PrimitiveTypeReader).GetMethod ("ToNullableChar"));
             }
 
             LocalBuilder
@@ -239,8 +241,7 @@ namespace JSON.Internal {
                     return;
 
                 // The deserialized type, not the unboxed one, is looked up below. That works
-                // because every nullable primitive has its own entry in PrimitiveTypeReaders. A
-                // primitive with no entry there, such as char, would fail that lookup.
+                // because every nullable primitive has its own entry in PrimitiveTypeReaders.
                 if (unboxed.IsPrimitive || PrimitiveTypeReaders.ContainsKey ( unboxed )) {
                     GetToken ();
 

@@ -99,7 +99,13 @@ namespace JSON.Internal
                 }
                 if (valid)
                 {
-                    type = GetTypeByName(typeName.Substring(0, ind), null).MakeArrayType(nLenDisc);
+                    type = GetTypeByName(typeName.Substring(0, ind), null);
+                    if (type == null)
+                        return null;
+                    // MakeArrayType(1) would give a multidimensional array of rank 1, not T[].
+                    type = nLenDisc == 1 ? type.MakeArrayType() : type.MakeArrayType(nLenDisc);
+                    if (baseType != null && !IsBaseOf(baseType, type)) // as below: an array that is not basetype derived is not found
+                        return null;
                     lock (dict)
                     {
                         dict.Remove(new TypeQuery(typeName, baseType));

@@ -32,6 +32,8 @@ namespace JSON.Internal
 
             DynamicMethod WriteAny_method = new DynamicMethod("WriteAny", typeof(void), new Type[] { typeof(JSONSerializer), typeof(object) });
             _.writeany_method = WriteAny_method;
+            // CreateWrite switches serialized from T? to T; WriteAny takes the declared type.
+            _.serialized = type;
             _.CreateWriteAny(WriteAny_method.GetILGenerator());
 
             // The cast goes through object because the delegate comes back typed only as Delegate.
