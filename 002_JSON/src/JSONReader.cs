@@ -355,14 +355,14 @@ namespace JSON
                         goto nextchar;
 
                     case 34:  // "
-                        this.TokeniseString2();
+                        this.TokeniseDoubleQuotedString();
                         // Closing quotes and punctuation are consumed as part of their token, so c
                         // is cleared to force a fresh read next time.
                         this.c = -1;
                         return true;
 
                     case 39:  // '
-                        this.TokeniseString();
+                        this.TokeniseSingleQuotedString();
                         this.c = -1;
                         return true;
 
@@ -794,7 +794,7 @@ namespace JSON
 		/// Scans a single-quoted string. The opening quote is not stored. Line and Col record where
 		/// the quote was read, and line breaks inside the string are rejected.
 		/// </summary>
-		private void TokeniseString() {
+		private void TokeniseSingleQuotedString() {
 			this.tokl = 0;
 
 			this.Current.Line = this.line;
@@ -907,10 +907,10 @@ namespace JSON
 		}
 
         /// <summary>
-        /// The double-quoted twin of TokeniseString. It uses the same escapes and rules, and only
-        /// the closing quote differs.
+        /// The double-quoted twin of TokeniseSingleQuotedString. It uses the same escapes and
+        /// rules, and only the closing quote differs.
         /// </summary>
-        private void TokeniseString2() {
+        private void TokeniseDoubleQuotedString() {
 			this.tokl = 0;
 
 			this.Current.Line = this.line;

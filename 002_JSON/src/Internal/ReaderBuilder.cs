@@ -434,11 +434,11 @@ namespace JSON.Internal {
                     // instead of calling ToArray.
                     Dup ();
                     Label 
-                        gotList = IL.DefineLabel ();
-                    IL.Emit ( OpCodes.Brfalse, gotList );
+                        null_list = IL.DefineLabel ();
+                    IL.Emit ( OpCodes.Brfalse, null_list );
                     Call (listType.GetMethod ("ToArray"));
                     IL.Emit (OpCodes.Ret);
-                    IL.MarkLabel (gotList);
+                    IL.MarkLabel (null_list);
                     Pop ();
                     LdNull ();
                     IL.Emit(OpCodes.Ret);
@@ -1171,13 +1171,13 @@ namespace JSON.Internal {
                 LdFld ( Token_Type );
                 IL.Emit ( OpCodes.Ldc_I4, (int) tokenType );
                 Label
-                    ab = IL.DefineLabel ();
-                IL.Emit ( OpCodes.Beq_S, ab ); //goto skipThrow /
+                    skip_throw = IL.DefineLabel ();
+                IL.Emit ( OpCodes.Beq_S, skip_throw );
                 LdLoc ( got );
                 LoadString ( "Expected: " + text + " while parsing " + deserialized.Name );
                 IL.Emit ( OpCodes.Newobj, ParseError_Constructor );
                 IL.Emit ( OpCodes.Throw );
-                IL.MarkLabel ( ab );
+                IL.MarkLabel ( skip_throw );
             }
 
             /// <summary>

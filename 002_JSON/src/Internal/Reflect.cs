@@ -85,12 +85,12 @@ namespace JSON.Internal
             }
             if (typeName.EndsWith("]")) // maybe an array, maybe a CLASS[3] situation
             {
-                int ind = typeName.LastIndexOf("["), nLenDisc = 1;
+                int ind = typeName.LastIndexOf("["), rank = 1;
                 bool valid = true;
                 for (int i = ind + 1; i < typeName.Length-1; i++)
                 {
                     if (char.IsWhiteSpace(typeName[i])) continue;
-                    if (typeName[i] == ',') nLenDisc++;
+                    if (typeName[i] == ',') rank++;
                     else
                     {
                         valid = false;
@@ -103,7 +103,7 @@ namespace JSON.Internal
                     if (type == null)
                         return null;
                     // MakeArrayType(1) would give a multidimensional array of rank 1, not T[].
-                    type = nLenDisc == 1 ? type.MakeArrayType() : type.MakeArrayType(nLenDisc);
+                    type = rank == 1 ? type.MakeArrayType() : type.MakeArrayType(rank);
                     if (baseType != null && !IsBaseOf(baseType, type)) // as below: an array that is not basetype derived is not found
                         return null;
                     lock (dict)
@@ -183,20 +183,20 @@ namespace JSON.Internal
             if (type == typeof(IList)) return true;
             if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(ICollection<>))
                 return true;
-            bool IList_ = false;
-            bool dict = false;
+            bool isCollection = false;
+            bool isDictionary = false;
             foreach (Type it in type.GetInterfaces())
             {
                 Type inter = it;
                 if (inter.IsGenericType)
                 {
                     inter = inter.GetGenericTypeDefinition();
-                    if (inter == typeof(ICollection<>) | inter == typeof(IList<>)) IList_ = true;
+                    if (inter == typeof(ICollection<>) | inter == typeof(IList<>)) isCollection = true;
                 }
-                else if (inter == typeof(ICollection) | inter == typeof(IList)) IList_ = true;
-                if (inter == typeof(IDictionary<,>) | inter == typeof(IDictionary)) dict = true;
+                else if (inter == typeof(ICollection) | inter == typeof(IList)) isCollection = true;
+                if (inter == typeof(IDictionary<,>) | inter == typeof(IDictionary)) isDictionary = true;
             }
-            return IList_ && (!nonDictionary | !dict);
+            return isCollection && (!nonDictionary | !isDictionary);
         }
     }
 }

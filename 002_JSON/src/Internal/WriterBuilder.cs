@@ -24,17 +24,17 @@ namespace JSON.Internal
         {
             Type type = typeof(T);
 
-            WriterContext _ = new WriterContext();
+            WriterContext context = new WriterContext();
             DynamicMethod Write_method = new DynamicMethod("Write", typeof(void), new Type[] { typeof(JSONSerializer), type });
-            _.write_method = Write_method;
-            _.serialized = type;
-            _.CreateWrite(Write_method.GetILGenerator());
+            context.write_method = Write_method;
+            context.serialized = type;
+            context.CreateWrite(Write_method.GetILGenerator());
 
             DynamicMethod WriteAny_method = new DynamicMethod("WriteAny", typeof(void), new Type[] { typeof(JSONSerializer), typeof(object) });
-            _.writeany_method = WriteAny_method;
+            context.writeany_method = WriteAny_method;
             // CreateWrite switches serialized from T? to T; WriteAny takes the declared type.
-            _.serialized = type;
-            _.CreateWriteAny(WriteAny_method.GetILGenerator());
+            context.serialized = type;
+            context.CreateWriteAny(WriteAny_method.GetILGenerator());
 
             // The cast goes through object because the delegate comes back typed only as Delegate.
             Write = (SerializeJSON<T>)(object)Write_method.CreateDelegate(typeof(SerializeJSON<T>));
@@ -350,10 +350,10 @@ namespace JSON.Internal
                 {
                     if (serialized.IsGenericType && serialized.GetGenericTypeDefinition() == typeof(Nullable<>))
                     {
-                        Type _type = serialized.GetGenericArguments()[0];
+                        Type underlying = serialized.GetGenericArguments()[0];
                         Type nullable = serialized;
 
-                        unwrapped = IL.DeclareLocal(_type);
+                        unwrapped = IL.DeclareLocal(underlying);
 
                         IL.Emit(OpCodes.Ldarga, 1);
                         Call(nullable.GetProperty("HasValue").GetGetMethod());
@@ -371,7 +371,7 @@ namespace JSON.Internal
 
                         // Assigned after the Nullable is tested, so every later Load* helper reads
                         // from unwrapped and not from argument 1.
-                        this.serialized = _type;
+                        this.serialized = underlying;
                     }
                 }
                 else
@@ -400,8 +400,8 @@ namespace JSON.Internal
                         IL.Emit(OpCodes.Ldtoken, serialized);
                         Call(Type_GetTypeFromHandle);
                         IL.Emit(OpCodes.Ceq);
-                        Label However = IL.DefineLabel();
-                        IL.Emit(OpCodes.Brtrue_S, However);
+                        Label same_type = IL.DefineLabel();
+                        IL.Emit(OpCodes.Brtrue_S, same_type);
 
                         Call(Builder_GetWriter);
                         IL.Emit(OpCodes.Ldarg_0);
@@ -409,7 +409,7 @@ namespace JSON.Internal
                         Call(IJSONSerializer_WriteAny);
                         IL.Emit(OpCodes.Ret);
 
-                        IL.MarkLabel(However);
+                        IL.MarkLabel(same_type);
 
                         IL.Emit(OpCodes.Pop);
                     }
@@ -500,8 +500,8 @@ namespace JSON.Internal
                     {
                         if (i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IDictionary<,>))
                         {
-                            Type[] __args = i.GetGenericArguments();
-                            EmitSerializeDictionary(i, __args[0], __args[1]);
+                            Type[] args = i.GetGenericArguments();
+                            EmitSerializeDictionary(i, args[0], args[1]);
                             return;
                         }
                     }
@@ -634,31 +634,31 @@ namespace JSON.Internal
                     jsanflat = true;
                 }
 
-                Label @end = IL.DefineLabel();
+                Label end = IL.DefineLabel();
                 Label join = IL.DefineLabel();
 
                 Type type = rawtype;
-                bool isSomeNull;
+                bool canBeNull;
                 if (type.IsValueType)
                 {
                     if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(Nullable<>))
                     {
                         type = type.GetGenericArguments()[0];
-                        isSomeNull = true;
+                        canBeNull = true;
                     }
                     else
-                        isSomeNull = false;
+                        canBeNull = false;
                 }
                 else
                 {
-                    isSomeNull = true;
+                    canBeNull = true;
                 }
 
                 LocalBuilder value = IL.DeclareLocal(type);
                 // Runs the member getter or field load exactly once; the result is parked in a
                 // local so later branches never evaluate the member a second time.
                 LoadValue();
-                if (isSomeNull)
+                if (canBeNull)
                 {
                     // Nullable<T> is boxed because boxing an empty Nullable yields a null
                     // reference, so one Brfalse test covers both a null reference and a Nullable
@@ -668,7 +668,7 @@ namespace JSON.Internal
                     IL.Emit(OpCodes.Dup);
                     // On null the duplicated value is still on the stack; the code at the end
                     // label pops it, so both paths leave the stack balanced.
-                    IL.Emit(OpCodes.Brfalse_S, @end);
+                    IL.Emit(OpCodes.Brfalse_S, end);
                     if (type.IsValueType)
                         IL.Emit(OpCodes.Unbox_Any, type);
                 }
@@ -691,7 +691,7 @@ namespace JSON.Internal
                 // text; this test comes before the string and value-type branches and therefore
                 // takes priority.
                 if (type == typeof(Guid) || type == typeof(Uri) || type == typeof(char) || toString)
-                    Write_UseToStirng(value, type);
+                    Write_UseToString(value, type);
                 else if (type == typeof(string))
                 {
                     if (innerjson)
@@ -761,11 +761,11 @@ namespace JSON.Internal
 
                 // Only when a null path exists, or a JSAN placeholder must be written, does the
                 // success path jump over the end label's pop and null-placeholder code.
-                if (isSomeNull || IsJSAN)
+                if (canBeNull || IsJSAN)
                     IL.Emit(OpCodes.Br_S, join);
 
-                IL.MarkLabel(@end);
-                if (isSomeNull)
+                IL.MarkLabel(end);
+                if (canBeNull)
                     IL.Emit(OpCodes.Pop);
 
                 // A JSAN object is written as a positional array, so a null member still takes its
@@ -815,16 +815,16 @@ namespace JSON.Internal
                 LdFld(JSONSerializerSettings_EnumFormat);
                 IL.Emit(OpCodes.Ldc_I4, (int)EnumFormat.Number);
                 Label num = IL.DefineLabel();
-                Label @end = IL.DefineLabel();
+                Label end = IL.DefineLabel();
                 IL.Emit(OpCodes.Beq_S, num);
 
                 Write_EnumString(value, type);
-                IL.Emit(OpCodes.Br_S, @end);
+                IL.Emit(OpCodes.Br_S, end);
                 IL.MarkLabel(num);
 
                 Write_EnumNumber(value, type);
 
-                IL.MarkLabel(@end);
+                IL.MarkLabel(end);
 
             }
 
@@ -957,7 +957,7 @@ namespace JSON.Internal
                 WriteCustomType(value, type);
             }
 
-            private void Write_UseToStirng(LocalBuilder value, Type type)
+            private void Write_UseToString(LocalBuilder value, Type type)
             {
                 LoadWriter();
  
@@ -1030,14 +1030,14 @@ namespace JSON.Internal
                 Call(typeof(JSONSerializer).GetMethod("GetCustomSerializer", Type.EmptyTypes).MakeGenericMethod(type));
                 IL.Emit(OpCodes.Dup);
 
-                Label deffered = IL.DefineLabel();
-                IL.Emit(OpCodes.Brtrue_S, deffered);
+                Label have_writer = IL.DefineLabel();
+                IL.Emit(OpCodes.Brtrue_S, have_writer);
                 IL.Emit(OpCodes.Pop);
 
-                Type serializit = typeof(Serializer<>).MakeGenericType(type);
-                IL.Emit(OpCodes.Ldsfld, serializit.GetField("Writer"));
+                Type serializerType = typeof(Serializer<>).MakeGenericType(type);
+                IL.Emit(OpCodes.Ldsfld, serializerType.GetField("Writer"));
 
-                IL.MarkLabel(deffered);
+                IL.MarkLabel(have_writer);
                 LoadSerializer();
                 IL.Emit(OpCodes.Ldloc, value);
                 Call(typeof(IJSONSerializer<>).MakeGenericType(type).GetMethod("Write"));
