@@ -181,11 +181,7 @@ namespace JSON
         /// "018" gives Decimal, "0x1F" gives Hex, and "12a" or "0x" give String.
         /// </summary>
         internal static TokenType GetTokenTypeEx(String t) {
-		    var tchars = new Char[t.Length];
-		    var tl = 0;
-
-		    Boolean q = t.Length == 0;
-		    if (q) return TokenType.String;
+		    if (t.Length == 0) return TokenType.String;
 
 		    var i = 0;
 		    char ch = t[i++];
@@ -197,7 +193,7 @@ namespace JSON
 				    // A leading minus is tried as a whole long first. If that fails, for example
 				    // "-1.5" or a value beyond the long range, the double parse decides between
 				    // Float and String.
-				    if (long.TryParse(t, out var l)) return TokenType.Decimal;
+				    if (long.TryParse(t, out _)) return TokenType.Decimal;
 				    goto case '.';
 			    case '.': 
 				    if (!double.TryParse(t, NumberStyles.Any, PrimitiveTypeReader.numformat, out d)) return TokenType.String;
@@ -219,16 +215,13 @@ namespace JSON
 						    if (i == t.Length) return TokenType.String;
 						    ch = t[i++];
 
-						    if ((ch >= '0' && ch <= '9') || (ch >= 'a' && ch <= 'f') || (ch >= 'A' && ch <= 'F')) tchars[tl++] = ch;
-						    else return TokenType.String;
+						    if ((ch < '0' || ch > '9') && (ch < 'a' || ch > 'f') && (ch < 'A' || ch > 'F')) return TokenType.String;
 
 						    while (true) {
 							    if (i == t.Length) return TokenType.Hex;
 							    ch = t[i++];
 
 							    if ((ch < '0' || ch > '9') && (ch < 'a' || ch > 'f') && (ch < 'A' || ch > 'F')) break;
-
-							    tchars[tl++] = ch;
 						    }
 
 						    return TokenType.String;

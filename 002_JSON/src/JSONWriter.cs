@@ -288,9 +288,8 @@ namespace JSON
             for (int i = 0; i < bytes.Length; i++)
             {
                 BeginItem();
-                uint b = bytes[i];
                 // Each byte is written as a decimal number, e.g. {1,255} becomes [1,255].
-                WriteRaw(b.ToString());
+                WriteRaw(bytes[i].ToString());
             }
             EndArray();
         }

@@ -1038,7 +1038,7 @@ namespace JSON {
 					// A numeric token is read as milliseconds since 1970-01-01, so 86400000 gives
 					// 1970-01-02. Float tokens go through ToLong and so follow settings.Rounding
 					// before the milliseconds are applied.
-					return PrimitiveTypeReader.Epoch.AddMilliseconds((double)PrimitiveTypeReader.ToLong(t, settings));
+					return PrimitiveTypeReader.Epoch.AddMilliseconds(PrimitiveTypeReader.ToLong(t, settings));
 				case TokenType.Undefined:
 				case TokenType.Null:
 					return null;
@@ -1066,7 +1066,7 @@ namespace JSON {
 				case TokenType.Decimal:
 				case TokenType.Float:
 				case TokenType.Hex:
-					return PrimitiveTypeReader.Epoch.AddMilliseconds((double)PrimitiveTypeReader.ToLong(t, settings));
+					return PrimitiveTypeReader.Epoch.AddMilliseconds(PrimitiveTypeReader.ToLong(t, settings));
 				case TokenType.Undefined:
 				case TokenType.Null:
 					// Null and Undefined give DateTime.MinValue, not an error.

@@ -32,12 +32,10 @@ namespace JSON {
 
 		public static byte [] ReadByteArray( JSONDeserializer jd ) {
 			JSONReader r = jd.reader;
-			Token tok;
 			if ( r.Peek().Type == TokenType.ArrayBegin )
 				return ReadCollectionT<List<byte>, byte>( jd ).ToArray();
 			else {
-				tok = r.Get();
-				return PrimitiveTypeReader.ToByteArray( tok, jd.Settings );
+				return PrimitiveTypeReader.ToByteArray( r.Get(), jd.Settings );
 			}
 		}
 

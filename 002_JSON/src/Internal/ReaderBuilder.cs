@@ -644,10 +644,9 @@ namespace JSON.Internal {
                     Label
                         done = IL.DefineLabel ();
 
-                    bool IsNormalValueTypeInst = IsNormalValueType ( fi.FieldType );
                     // For a plain value-type member, a null element is consumed and the member
                     // keeps its zero value instead of making Read<T> fail on null.
-                    if (IsNormalValueTypeInst)
+                    if (IsNormalValueType ( fi.FieldType ))
                         EmitSkipNull ( done ); // if type is value type AND falls null:
 
                     LdLocPtr ( value );
@@ -680,8 +679,7 @@ namespace JSON.Internal {
                     Label
                         done = IL.DefineLabel ();
 
-                    bool IsNormalValueTypeInst = IsNormalValueType ( pi.PropertyType );
-                    if (IsNormalValueTypeInst)
+                    if (IsNormalValueType ( pi.PropertyType ))
                         EmitSkipNull ( done ); // if type is value type AND falls null:
 
                     LdLocPtr ( value );

@@ -18,8 +18,7 @@ namespace JSON.Internal
         {
             object[] os = attr.GetCustomAttributes(typeof(Attribute), inherit);
             if (os.Length == 0) return default(Attribute);
-            object o = os[0];
-            return (Attribute)o;
+            return (Attribute)os[0];
         }
 
         public static ConstructorInfo GetConstructor(Type type)
@@ -50,7 +49,6 @@ namespace JSON.Internal
             }
             public override bool Equals(object o)
             {
-                if ((object)this == o) return true;
                 if (o == null) return false;
                 if (!(o is TypeQuery)) return false;
                 TypeQuery q = (TypeQuery)o;
@@ -58,14 +56,10 @@ namespace JSON.Internal
             }
             public static bool operator ==(TypeQuery a, TypeQuery b)
             {
-                if ((object)a == null != ((object)a == null)) return false;
-                if ((object)a == (object)b) return true;
                 return a.Name == b.Name && (a.Base == b.Base);
             }
             public static bool operator !=(TypeQuery a, TypeQuery b)
             {
-                if ((object)a == null != ((object)a == null)) return true;
-                if ((object)a == (object)b) return false;
                 return a.Name != b.Name || !(a.Base == b.Base);
             }
             public override int GetHashCode()

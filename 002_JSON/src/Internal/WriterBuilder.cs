@@ -36,9 +36,8 @@ namespace JSON.Internal
             context.serialized = type;
             context.CreateWriteAny(WriteAny_method.GetILGenerator());
 
-            // The cast goes through object because the delegate comes back typed only as Delegate.
-            Write = (SerializeJSON<T>)(object)Write_method.CreateDelegate(typeof(SerializeJSON<T>));
-            WriteAny = (SerializeJSON)(object)WriteAny_method.CreateDelegate(typeof(SerializeJSON));
+            Write = (SerializeJSON<T>)Write_method.CreateDelegate(typeof(SerializeJSON<T>));
+            WriteAny = (SerializeJSON)WriteAny_method.CreateDelegate(typeof(SerializeJSON));
         }
 
         internal static Dictionary<Type, IJSONSerializer> Serializers = new Dictionary<Type, IJSONSerializer>();
@@ -51,8 +50,7 @@ namespace JSON.Internal
         internal static SerializeJSON GetWriteObject(Type type)
         {
             SerializeJSON d;
-            Dictionary<Type, SerializeJSON> dict = WriteObject;
-            lock (dict)
+            lock (WriteObject)
             {
                 if (WriteObject.TryGetValue(type, out d))
                     return d;
@@ -72,8 +70,7 @@ namespace JSON.Internal
         public static IJSONSerializer GetWriter(Type type)
         {
             IJSONSerializer value;
-            Dictionary<Type, IJSONSerializer> dict = Serializers;
-            lock (dict)
+            lock (Serializers)
             {
                 if (Serializers.TryGetValue(type, out value))
                     return value;
@@ -351,12 +348,11 @@ namespace JSON.Internal
                     if (serialized.IsGenericType && serialized.GetGenericTypeDefinition() == typeof(Nullable<>))
                     {
                         Type underlying = serialized.GetGenericArguments()[0];
-                        Type nullable = serialized;
 
                         unwrapped = IL.DeclareLocal(underlying);
 
                         IL.Emit(OpCodes.Ldarga, 1);
-                        Call(nullable.GetProperty("HasValue").GetGetMethod());
+                        Call(serialized.GetProperty("HasValue").GetGetMethod());
 
                         IL.Emit(OpCodes.Brtrue_S, nonempty_value);
 
@@ -366,7 +362,7 @@ namespace JSON.Internal
                         IL.MarkLabel(nonempty_value);
 
                         IL.Emit(OpCodes.Ldarga, 1);
-                        Call(nullable.GetProperty("Value").GetGetMethod());
+                        Call(serialized.GetProperty("Value").GetGetMethod());
                         IL.Emit(OpCodes.Stloc, unwrapped);
 
                         // Assigned after the Nullable is tested, so every later Load* helper reads
