@@ -88,13 +88,13 @@ namespace Cache
                 try
                 {
                     long available = IsolatedStorageHelper.AvailableFreeSpace;
-                    long totalMBforCache;
+                    long totalCacheSize;
                     try
                     {
                         // If the sum fails, for example on an empty table, the loop exits through
                         // the catch.
-                        totalMBforCache = db.CachedItems.Cast<CachedToFile>().Select(itm => itm.FileSize).Sum();
-                        if (totalMBforCache < minAllowedCacheSize)
+                        totalCacheSize = db.CachedItems.Cast<CachedToFile>().Select(itm => itm.FileSize).Sum();
+                        if (totalCacheSize < minAllowedCacheSize)
                             break;
                     }
                     catch { break; }
@@ -102,14 +102,14 @@ namespace Cache
                     // The target is the larger of 100 MB and a fifth of free space. With 1 GB free
                     // and 300 MB cached, the target is 200 MB, so 100 MB is cleared.
                     long ShouldCacheAtLeast = Math.Max(minAllowedCacheSize, available / 5);
-                    if (totalMBforCache < ShouldCacheAtLeast)
+                    if (totalCacheSize < ShouldCacheAtLeast)
                         break;
 
-                    long ClearUpTo = totalMBforCache - ShouldCacheAtLeast;
+                    long ClearUpTo = totalCacheSize - ShouldCacheAtLeast;
 
-                    var deleteLatest = db.CachedItems.Cast<CachedToFile>()
+                    var byLastAccess = db.CachedItems.Cast<CachedToFile>()
                                                       .OrderBy(itm => itm.DateLastAccess);
-                    toClean = new ObservableCollection<CachedToFile>(deleteLatest.Take(50));
+                    toClean = new ObservableCollection<CachedToFile>(byLastAccess.Take(50));
                     
                     if (toClean.Count == 0)
                         break;
@@ -163,7 +163,7 @@ namespace Cache
                     dbPos = new ObservableCollection<CachedToFile>(
                         db.CachedItems
                             .Cast<CachedToFile>()
-                            .Where(todo => todo.ServerFName == address)
+                            .Where(itm => itm.ServerFName == address)
                         );
                 }
                 catch (DbException ex)
@@ -308,7 +308,7 @@ namespace Cache
         }
 
 
-        public void AddStreamToDB(string address, Stream creek)
+        public void AddStreamToDB(string address, Stream stream)
         {
             lock (db)
             {
@@ -316,7 +316,7 @@ namespace Cache
                 var newCTF = new CachedToFile()
                     {
                         ServerFName = address,
-                        FileSize = creek.Length,
+                        FileSize = stream.Length,
                         DateLastAccess = DateTime.Now,
                         DateRetrieved = DateTime.Now,
                     };
@@ -336,7 +336,7 @@ namespace Cache
                 // The ID is known only after SubmitChanges, because AutoSync fills it on insert.
                 string fileName = getStorageFileName(newCTF.ID);
                 // WriteFile returns false without writing when the target file already exists.
-                IsolatedStorageHelper.WriteFile(creek, fileName, imageStorageFolder);
+                IsolatedStorageHelper.WriteFile(stream, fileName, imageStorageFolder);
             }
         }
     }

@@ -84,7 +84,7 @@ namespace Common
             IsolatedStorageFileStream outStream = null;
             try
             {
-                string fileToWrite = fileName;
+                string filePath = fileName;
 
                 if (!String.IsNullOrEmpty(dir))
                 {
@@ -94,12 +94,12 @@ namespace Common
                     // ImageCache passes "TempImages" joined with "id.cch" and dir "TempImages", so
                     // the name is used as given.
                     if (!dir.Equals(Path.GetDirectoryName(fileName)))
-                        fileToWrite = Path.Combine(dir, fileName);
+                        filePath = Path.Combine(dir, fileName);
                 }
                 // Existing files are never overwritten, and this case returns false.
-                if (storage.FileExists(fileToWrite))
+                if (storage.FileExists(filePath))
                     return false;
-                outStream = storage.CreateFile(fileToWrite);
+                outStream = storage.CreateFile(filePath);
                 var buf = new Byte[32 * 1024];
                 int bytesRead;
                 // The input is copied from its current position in 32 KB chunks until Read returns
@@ -123,18 +123,18 @@ namespace Common
             IsoAccessMutex.WaitOne();
             try
             {
-                string fileToWrite = fileName;
+                string filePath = fileName;
 
                 if (!String.IsNullOrEmpty(dir))
                 {
                     if (!storage.DirectoryExists(dir))
                         storage.CreateDirectory(dir);
                     if (!dir.Equals(Path.GetDirectoryName(fileName)))
-                        fileToWrite = Path.Combine(dir, fileName);
+                        filePath = Path.Combine(dir, fileName);
                 }
 
                 // FileMode.Create replaces any existing file, unlike WriteFile.
-                using (var outStream = new IsolatedStorageFileStream(fileToWrite, FileMode.Create, storage))
+                using (var outStream = new IsolatedStorageFileStream(filePath, FileMode.Create, storage))
                 {
                     using (var writer = new StreamWriter(outStream))
                     {
@@ -157,16 +157,15 @@ namespace Common
             IsoAccessMutex.WaitOne();
             try
             {
-                string fileToWrite = fileName;
+                string filePath = fileName;
 
                 // Unlike the write methods, this does not create dir.
                 if (!String.IsNullOrEmpty(dir))
                 {
                     if (!dir.Equals(Path.GetDirectoryName(fileName)))
-                        fileToWrite = Path.Combine(dir, fileName);
+                        filePath = Path.Combine(dir, fileName);
                 }
-                var outStream = storage.OpenFile(fileToWrite, FileMode.Open, FileAccess.Read);
-                return outStream;
+                return storage.OpenFile(filePath, FileMode.Open, FileAccess.Read);
             }
             finally
             {
@@ -179,14 +178,14 @@ namespace Common
             IsoAccessMutex.WaitOne();
             try
             {
-                string fileToWrite = fileName;
+                string filePath = fileName;
 
                 if (!String.IsNullOrEmpty(dir))
                 {
                     if (!dir.Equals(Path.GetDirectoryName(fileName)))
-                        fileToWrite = Path.Combine(dir, fileName);
+                        filePath = Path.Combine(dir, fileName);
                 }
-                return storage.FileExists(fileToWrite);
+                return storage.FileExists(filePath);
             }
             finally
             {
@@ -199,18 +198,18 @@ namespace Common
             IsoAccessMutex.WaitOne();
             try
             {
-                string fileToWrite = fileName;
+                string filePath = fileName;
 
                 if (!String.IsNullOrEmpty(dir))
                 {
                     if (!dir.Equals(Path.GetDirectoryName(fileName)))
-                        fileToWrite = Path.Combine(dir, fileName);
+                        filePath = Path.Combine(dir, fileName);
                 }
 
                 // Returns false when the file is missing. No exception is thrown in that case.
-                if (storage.FileExists(fileToWrite))
+                if (storage.FileExists(filePath))
                 {
-                    storage.DeleteFile(fileToWrite);
+                    storage.DeleteFile(filePath);
                     return true;
                 }
 
