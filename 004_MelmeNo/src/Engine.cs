@@ -72,35 +72,33 @@ namespace MelmeNo
                     {
                         bool isOk = true;
 
-                        HttpWebResponse worldRespons;
+                        HttpWebResponse response;
                         // EndGetResponse throws on non-success HTTP status, so any such status
                         // ends up as RespStatus.Error with no body.
                         try
                         {
                             HttpWebRequest httpRequest = (result.AsyncState as HttpWebRequest);
-                            worldRespons = httpRequest.EndGetResponse(result) as HttpWebResponse;
+                            response = httpRequest.EndGetResponse(result) as HttpWebResponse;
                         }
-                        catch (Exception ex)
+                        catch (Exception)
                         {
-                            worldRespons = null;
+                            response = null;
                             isOk = false;
                         }
 
                         string responseBody = null;
-                        if (worldRespons != null)
+                        if (response != null)
                         {
-                            var httpResponseCode = worldRespons.StatusCode;
-
-                            Stream worldData = worldRespons.GetResponseStream();
+                            Stream responseStream = response.GetResponseStream();
 
                             try
                             {
-                                using (StreamReader sr = new StreamReader(worldData))
+                                using (StreamReader sr = new StreamReader(responseStream))
                                 {
                                     responseBody = sr.ReadToEnd();
                                 }
                             }
-                            catch (Exception exx)
+                            catch (Exception)
                             {
                                 isOk = false;
                             }
@@ -146,28 +144,26 @@ namespace MelmeNo
                     {
                         bool isOk = true;
 
-                        HttpWebResponse worldRespons;
+                        HttpWebResponse response;
                         try
                         {
                             HttpWebRequest httpRequest = (result.AsyncState as HttpWebRequest);
-                            worldRespons = httpRequest.EndGetResponse(result) as HttpWebResponse;
+                            response = httpRequest.EndGetResponse(result) as HttpWebResponse;
                         }
-                        catch (Exception ex)
+                        catch (Exception)
                         {
-                            worldRespons = null;
+                            response = null;
                             isOk = false;
                         }
 
                         ReturnPostData<T> resultData = null;
                         string responseBody = null;
-                        if (worldRespons != null)
+                        if (response != null)
                         {
-                            var httpResponseCode = worldRespons.StatusCode;
-
-                            Stream worldData = worldRespons.GetResponseStream();
+                            Stream responseStream = response.GetResponseStream();
                             try
                             {
-                                using (StreamReader sr = new StreamReader(worldData))
+                                using (StreamReader sr = new StreamReader(responseStream))
                                 {
                                     responseBody = sr.ReadToEnd();
 
@@ -200,7 +196,7 @@ namespace MelmeNo
                                     }
                                 }
                             }
-                            catch (Exception x)
+                            catch (Exception)
                             {
                                 isOk = false;
                             }
@@ -279,7 +275,7 @@ namespace MelmeNo
                     else
                         request.EndGetRequestStream(ar).Close();
                 }
-                catch (Exception agryCanyon)
+                catch (Exception ex)
                 {
                     // On failure netAvailable is re-read so the status tells a dropped connection
                     // apart from a server error.
@@ -288,14 +284,14 @@ namespace MelmeNo
                         onRequestEnd();
                     }
                     ConnectionErrorMessage();
-                    RespStatus status1 = new RespStatus
+                    RespStatus failure = new RespStatus
                     {
                         isSucc = false,
-                        error = new ErrorData { message = agryCanyon.Message },
+                        error = new ErrorData { message = ex.Message },
                         netAvailable = IsNetworkAvailable()
                     };
                     if (callback != null)
-                        callback(null, status1);
+                        callback(null, failure);
                     return;
                 }
                 request.BeginGetResponse((a) =>
@@ -309,17 +305,17 @@ namespace MelmeNo
                     {
                         response = request.EndGetResponse(a);
                     }
-                    catch (Exception agryCanyon)
+                    catch (Exception ex)
                     {
                         ConnectionErrorMessage();
-                        RespStatus status2 = new RespStatus
+                        RespStatus failure = new RespStatus
                         {
                             isSucc = false,
-                            error = new ErrorData { message = agryCanyon.Message },
+                            error = new ErrorData { message = ex.Message },
                             netAvailable = IsNetworkAvailable()
                         };
                         if (callback != null)
-                            callback(null, status2);
+                            callback(null, failure);
                         return;
                     }
                     Stream rs = response.GetResponseStream();
@@ -344,11 +340,8 @@ namespace MelmeNo
                             result = new JSONDeserializer(rs).Read<ReturnPostData<T>>();
                         }
                     }
-                    catch (Exception exceptionEx)
+                    catch (Exception)
                     {
-                        var theMessage = exceptionEx.Message;
-                        theMessage = theMessage.ToUpper();
-
                         if (callback != null)
                         {
                             callback(null, RespStatus.Error());

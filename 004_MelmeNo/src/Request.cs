@@ -57,14 +57,14 @@ namespace MelmeNo
             MotherOfAllRequests(callbackRet, url, method, postBytes);
         }
 
-        public static void DoDeleteString(string url, string paramss, Action<SimpleWebResponse> callbackRet)
+        public static void DoDeleteString(string url, string query, Action<SimpleWebResponse> callbackRet)
         {
-            MotherOfAllRequests(callbackRet, url + "?" + paramss, "DELETE");
+            MotherOfAllRequests(callbackRet, url + "?" + query, "DELETE");
         }
 
-        public static void DoPutString(string url, string paramss, Action<SimpleWebResponse> callbackRet)
+        public static void DoPutString(string url, string query, Action<SimpleWebResponse> callbackRet)
         {
-            MotherOfAllRequests(callbackRet, url + "?" + paramss, "PUT");
+            MotherOfAllRequests(callbackRet, url + "?" + query, "PUT");
         }
 
         public static void DoGetRequest(string url, Action<SimpleWebResponse> callbackRet)

@@ -53,9 +53,7 @@ namespace MelmeNo
                     return;
                 }
 
-                Stream worldData = null;
-                worldData = response.GetResponseStream();
-                StreamReader r = new StreamReader(worldData);
+                StreamReader r = new StreamReader(response.GetResponseStream());
                 Body = r.ReadToEnd();
                 response.Close();
             }
