@@ -342,7 +342,7 @@ namespace JSON.Internal {
                 IL.Emit ( OpCodes.Conv_I4 );
                 Label
                     is_long = IL.DefineLabel (),
-                    put_together = IL.DefineLabel (),
+                    by_name = IL.DefineLabel (),
                     end = IL.DefineLabel ();
                 Dup(); IL.Emit ( OpCodes.Ldc_I4, (int) TokenType.Hex );
                     IL.Emit ( OpCodes.Beq, is_long );
@@ -353,13 +353,13 @@ namespace JSON.Internal {
                 Dup(); IL.Emit ( OpCodes.Ldc_I4, (int) TokenType.Decimal );
                     IL.Emit ( OpCodes.Beq, is_long );
                 Dup(); IL.Emit ( OpCodes.Ldc_I4, (int) TokenType.Identifier );
-                    IL.Emit ( OpCodes.Beq, put_together );
+                    IL.Emit ( OpCodes.Beq, by_name );
                 Dup(); IL.Emit ( OpCodes.Ldc_I4, (int) TokenType.String );
-                    IL.Emit ( OpCodes.Beq, put_together );
+                    IL.Emit ( OpCodes.Beq, by_name );
                 Dup(); IL.Emit ( OpCodes.Ldc_I4, (int) TokenType.True );
-                    IL.Emit ( OpCodes.Beq, put_together );
+                    IL.Emit ( OpCodes.Beq, by_name );
                 Dup(); IL.Emit ( OpCodes.Ldc_I4, (int) TokenType.False );
-                    IL.Emit ( OpCodes.Beq, put_together );
+                    IL.Emit ( OpCodes.Beq, by_name );
                 Pop();
                 LoadString ("while parsing enumerated type: " + type.Name);
                 New(typeof(UnexpectedToken), new Type [] { typeof(Token), typeof( string) });
@@ -384,7 +384,7 @@ namespace JSON.Internal {
                     IL.Emit(OpCodes.Conv_I8); // eight bytes
 
                 IL.Emit(OpCodes.Br, end);
-                IL.MarkLabel(put_together);
+                IL.MarkLabel(by_name);
                 // Drops the type code; the token underneath is what Token_Text is read from.
                 Pop(); //get rid of token t
                 LdFld ( Token_Text );
@@ -780,7 +780,7 @@ namespace JSON.Internal {
                 IL.MarkLabel ( begin_of_field );
                 LdLoc ( reader );
                 Label
-                    check_close = IL.DefineLabel ();
+                    read_name = IL.DefineLabel ();
                 Call ( JSONReader_Get );
                 Dup ();
                 LocalBuilder
@@ -792,9 +792,9 @@ namespace JSON.Internal {
                 LdFld ( Token_Type );
 
                 Dup (); IL.Emit ( OpCodes.Ldc_I4, (int) TokenType.Identifier );
-                IL.Emit ( OpCodes.Beq_S, check_close );
+                IL.Emit ( OpCodes.Beq_S, read_name );
                 Dup (); IL.Emit ( OpCodes.Ldc_I4, (int) TokenType.String );
-                IL.Emit ( OpCodes.Beq_S, check_close );
+                IL.Emit ( OpCodes.Beq_S, read_name );
                 Dup (); IL.Emit ( OpCodes.Ldc_I4, (int) TokenType.End );
                 IL.Emit ( OpCodes.Beq, end_of_object );
 
@@ -804,7 +804,7 @@ namespace JSON.Internal {
                 IL.Emit ( OpCodes.Newobj, ParseError_Constructor );
                 IL.Emit ( OpCodes.Throw );
 
-                IL.MarkLabel ( check_close );
+                IL.MarkLabel ( read_name );
 
                 Pop ();
                 LdLoc ( token );
@@ -835,8 +835,8 @@ namespace JSON.Internal {
                 LdFld ( Token_Type );
                 Dup ();
                 IL.Emit ( OpCodes.Ldc_I4, (int) TokenType.Comma );
-                Label check_end = IL.DefineLabel ();
-                IL.Emit ( OpCodes.Beq_S, check_end );
+                Label next_field = IL.DefineLabel ();
+                IL.Emit ( OpCodes.Beq_S, next_field );
                 Dup ();
                 IL.Emit ( OpCodes.Ldc_I4, (int) TokenType.End );
                 IL.Emit ( OpCodes.Beq_S, end_of_object );
@@ -847,7 +847,7 @@ namespace JSON.Internal {
                 LoadString ( "While parsing " + deserialized.Name + ": expected comma or end of object" );
                 IL.Emit ( OpCodes.Newobj, ParseError_Constructor );
                 IL.Emit ( OpCodes.Throw );
-                IL.MarkLabel ( check_end );
+                IL.MarkLabel ( next_field );
                 Pop ();
                 IL.Emit ( OpCodes.Br, begin_of_field );
                 // An inlined read gives the closing '}' back to the reader, for the enclosing
