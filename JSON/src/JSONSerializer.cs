@@ -344,24 +344,24 @@ namespace JSON
             return JSONSerializer.EscapeJSON(obj, true);
         }
 
-        public static string ToJSONString(object obj, RecursionHandling recursionHanling)
+        public static string ToJSONString(object obj, RecursionHandling recursionHandling)
         {
             if (obj == null)
                 return "null";
             StringWriter sw = new StringWriter();
             JSONSerializer serializer = new JSONSerializer(sw);
-            serializer.Settings.RecursionHandling = recursionHanling;
+            serializer.Settings.RecursionHandling = recursionHandling;
             serializer.WriteAny(obj);
             return sw.GetStringBuilder().ToString();
         }
 
-        public static string ToJSONString(object obj, RecursionHandling recursionHanling, bool writeTypeName)
+        public static string ToJSONString(object obj, RecursionHandling recursionHandling, bool writeTypeName)
         {
             if (obj == null)
                 return "null";
             StringWriter sw = new StringWriter();
             JSONSerializer serializer = new JSONSerializer(sw);
-            serializer.Settings.RecursionHandling = recursionHanling;
+            serializer.Settings.RecursionHandling = recursionHandling;
             serializer.Settings.WriteTypeName = writeTypeName;
             serializer.WriteAny(obj);
             return sw.GetStringBuilder().ToString();
